@@ -1,0 +1,5 @@
+namespace Common.Localize
+{
+	public delegate void LocalizerProc(object obj);
+	public delegate void LocalizeHelperProc(LocalizerProc proc, object obj);
+}

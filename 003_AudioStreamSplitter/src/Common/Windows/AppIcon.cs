@@ -1,0 +1,53 @@
+/*
+ * Sets a WPF window's icon to the first icon stored in the running executable, which the shell's
+ * ExtractIcon reads; GetIconImage turns the raw handle into an image.
+ */
+using System;
+using System.Windows;
+using System.Windows.Media.Imaging;
+using System.Windows.Interop;
+using System.Runtime.InteropServices;
+using System.Reflection;
+
+namespace Common.Windows
+{
+    public class AppIcon
+    {
+        [DllImport("shell32.dll")]
+        private static extern IntPtr ExtractIcon(IntPtr hInst, String lpszExeFileName, UInt32 nIconIndex);
+
+        /// <summary>
+        /// Index 0 asks for the first icon in the file.
+        /// </summary>
+        public static IntPtr GetIconHandle(String path)
+        {
+            return ExtractIcon(IntPtr.Zero, path, 0);
+        }
+
+        /// <summary>
+        /// A zero handle means nothing was extracted, so null is returned and the window keeps no
+        /// icon.
+        /// </summary>
+        public static BitmapSource GetIconImage(String path)
+        {
+            IntPtr handle = GetIconHandle(path);
+            if (handle != IntPtr.Zero)
+            {
+                return Imaging.CreateBitmapSourceFromHIcon(
+                    handle,
+                    Int32Rect.Empty,
+                    BitmapSizeOptions.FromEmptyOptions());
+            }
+            else
+            {
+                return null;
+            }
+        }
+
+        public static void SetAppIcon(Window window)
+        {
+            // The entry assembly's location is the executable that was started, not this library.
+            window.Icon = GetIconImage(Assembly.GetEntryAssembly().Location);
+        }
+    }
+}
