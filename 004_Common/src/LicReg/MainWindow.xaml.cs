@@ -60,6 +60,7 @@ namespace LicReg
             {
                 m_FilePath = cmdline[1];
             }
+            DataContext = this;
         }
 
         private void RestoreSelf(object sender, EventArgs e)
