@@ -12,9 +12,26 @@ using System.Runtime.InteropServices;
 
 namespace RawCapConv
 {
-    public delegate void AVIBuilderEvent(VAFListItem item);
-
     #region 構造体
+    /// <summary>
+    /// Win32 BITMAPINFOHEADER (40 bytes): the frame format that the strf chunk and GetFormat hold.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential)]
+    public struct BITMAPINFOHEADER
+    {
+        public uint biSize;
+        public int biWidth;
+        public int biHeight;
+        public ushort biPlanes;
+        public ushort biBitCount;
+        public uint biCompression;
+        public uint biSizeImage;
+        public int biXPelsPerMeter;
+        public int biYPelsPerMeter;
+        public uint biClrUsed;
+        public uint biClrImportant;
+    }
+
     /// <summary>
     /// AVIの情報を保持する
     /// </summary>

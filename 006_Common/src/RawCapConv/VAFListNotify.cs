@@ -9,4 +9,11 @@ namespace RawCapConv
     /// キャプチャファイルリストの通知イベントハンドラ
     /// </summary>
     public delegate void VAFListNotifyEventHandler(Object sender, VAFListNotifyEventArgs e);
+
+    /// <summary>
+    /// キャプチャファイルリストの通知イベント引数
+    /// </summary>
+    public class VAFListNotifyEventArgs : EventArgs
+    {
+    }
 }

@@ -9,8 +9,6 @@ using System.Runtime.InteropServices;
 
 namespace Common.Windows
 {
-    public delegate bool MessagePumpWaitFor(object state);
-
     /// <summary>
     /// HWnd制御クラス
     /// </summary>
