@@ -46,12 +46,12 @@ namespace Tests
         /// <summary>An OpenDML AVI in the engine's own codec, its frames listed in one ix00 unless indexed is false.</summary>
         static byte[] Avi(uint clrImportant, byte[][] frames, bool indexed = true, bool strfFirst = false)
         {
-            Func<ulong, byte[]> hdrl = ix =>
+            Func<ulong, byte[]> hdrl = indexAt =>
             {
                 var strh = Strh("vids", 1001, 30000, (uint)frames.Length, "xtor");
                 var strf = VideoStrf(64, 48, "xtor", clrImportant);
                 return List("LIST", "hdrl", Chunk("avih", new byte[56]),
-                    List("LIST", "strl", strfFirst ? strf : strh, strfFirst ? strh : strf, indexed ? Indx("00dc", 1, (ix, 0, (uint)frames.Length)) : Indx("00dc", 1)));
+                    List("LIST", "strl", strfFirst ? strf : strh, strfFirst ? strh : strf, indexed ? Indx("00dc", 1, (indexAt, 0, (uint)frames.Length)) : Indx("00dc", 1)));
             };
             long moviAt = 12 + hdrl(0).Length;
             var data = new MemoryStream();
