@@ -147,7 +147,7 @@ namespace RawCapConv {
 		}
 
 		private void Window_Closed( object sender, EventArgs e ) {
-			SetSource( null );
+			// Window_Closing has already unbound the stream.
 			if ( m_Player != null ) {
 				Marshal.ReleaseComObject( m_Player );
 				m_Player = null;
