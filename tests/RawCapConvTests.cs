@@ -38,6 +38,10 @@ namespace Tests
 
             CapList.Remove(file, "a.rawcap", "x.rawcap");
             Assert.Equal(new[] { "b.rawcap", "c.rawcap" }, CapList.GetCaptureList(file));
+
+            var missing = Path.Combine(Temp("nofolder"), "caplist.txt");
+            CapList.Remove(missing, "b.rawcap");
+            Assert.False(File.Exists(missing));
         }
     }
 

@@ -55,6 +55,10 @@ namespace RawCapConv {
 			g_Mutex.WaitOne();
 
 			try {
+				// Without a list (or its folder) there is nothing to remove.
+				if (!File.Exists(Filename)) {
+					return;
+				}
 				using (Stream stream = new FileStream(Filename, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite)) {
 					List<string> list = CapList.GetCaptureList(stream);
 					foreach (string s in files) {
