@@ -309,6 +309,7 @@ namespace RawCapConv {
 			}
 
 			Setting.PlayerVisibled = ToggleButton_Player.IsChecked.Value;
+			m_PlayerWindow.Close();
 		}
 		private void Window_Closed( object sender, EventArgs e ) {
 			if ( m_List != null ) {

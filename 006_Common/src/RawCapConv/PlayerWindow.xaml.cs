@@ -8,7 +8,7 @@ using Common.Windows;
 namespace RawCapConv {
 	/// <summary>
 	/// Plays a recording through the engine's player, which draws into the video area. Closing the
-	/// window hides it; its bounds, volume and mute go back to the settings.
+	/// window hides it; hiding it writes its bounds, volume and mute to the settings.
 	/// </summary>
 	public partial class PlayerWindow : Window {
 		private IRCPlayer			m_Player;
@@ -130,24 +130,29 @@ namespace RawCapConv {
 			UpdateDrawArea();
 		}
 
-		private void Window_Closing( object sender, CancelEventArgs e ) {
-			// A hidden window keeps what it wrote when it was hidden.
-			if ( IsVisible ) {
+		private void Window_IsVisibleChanged( object sender, DependencyPropertyChangedEventArgs e ) {
+			// Whatever hides the window (its X, the Player toggle, the main window closing) writes
+			// its settings.
+			if ( !IsVisible ) {
 				var Setting = Properties.Settings.Default;
 				Setting.PlayerWindowBounds		= WinPosSetter.GetBoundsStr( this );
 				Setting.PlayerWindowMaximized	= WindowState == WindowState.Maximized;
 				Setting.PlayerVolume			= (int)Slider_Volume.Value;
 				Setting.PlayerMute				= CheckBox_Mute.IsChecked.Value;
 			}
+		}
 
-			// Closing only hides the window; when its owner closes, the cancel is ignored.
+		private void Window_Closing( object sender, CancelEventArgs e ) {
+			// Closing only hides the window and unchecks the main window's Player toggle; the
+			// window is destroyed with its owner.
+			MainWindow.g_Instance.ToggleButton_Player.IsChecked = false;
 			SetSource( null );
 			e.Cancel = true;
 			Hide();
 		}
 
 		private void Window_Closed( object sender, EventArgs e ) {
-			// Window_Closing has already unbound the stream.
+			SetSource( null );
 			if ( m_Player != null ) {
 				Marshal.ReleaseComObject( m_Player );
 				m_Player = null;
