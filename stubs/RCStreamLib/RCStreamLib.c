@@ -4,9 +4,9 @@
  * not rebuilt here. This plain replacement lets RawCapConv's own code run:
  * - RawCap_CheckStream takes a RIFF "AVI " file as a one-part recording; anything else is refused.
  * - RawCap_CodecDescFromFCC knows no codec.
- * - The stream reader reads the given files back to back.
+ * - The stream reader reads the given files back to back, sharing them for reading only.
  * - The converter copies that stream into the output file.
- * - The sample grabber reports the first strf of the AVI and hands back black frames.
+ * - The sample grabber hands back black 32-bit RGB frames at the size of the AVI's first strf.
  * - The player keeps its state, position and volume, and draws nothing.
  * Interfaces, GUIDs and method order follow RawCapConv's AVIBuilder.2.cs. The exported functions
  * return a Win32 BOOL; the interface methods return an HRESULT and give their booleans back as
@@ -345,7 +345,13 @@ static HRESULT STDMETHODCALLTYPE Media_SetPosition(Media *self, LONGLONG pos, VA
 
 static HRESULT STDMETHODCALLTYPE Grabber_GetFormat(Media *self, BITMAPINFOHEADER *format, VARIANT_BOOL *ret)
 {
-    *format = self->format;
+    memset(format, 0, sizeof(*format));
+    format->biSize = sizeof(*format);
+    format->biWidth = self->format.biWidth;
+    format->biHeight = self->format.biHeight;
+    format->biPlanes = 1;
+    format->biBitCount = 32;
+    format->biCompression = BI_RGB;
     *ret = VB(self->hasFormat);
     return S_OK;
 }
@@ -454,7 +460,7 @@ EXPORT BOOL WINAPI RawCap_CreateRCStream(LPCWSTR *files, int count, Object **out
     self->ok = self->files && self->sizes;
     for (int i = 0; self->ok && i < count; i++) {
         LARGE_INTEGER size;
-        self->files[i] = CreateFileW(files[i], GENERIC_READ, FILE_SHARE_READ | FILE_SHARE_WRITE | FILE_SHARE_DELETE, NULL, OPEN_EXISTING, FILE_ATTRIBUTE_NORMAL, NULL);
+        self->files[i] = CreateFileW(files[i], GENERIC_READ, FILE_SHARE_READ, NULL, OPEN_EXISTING, FILE_ATTRIBUTE_NORMAL, NULL);
         self->ok = self->files[i] != INVALID_HANDLE_VALUE && GetFileSizeEx(self->files[i], &size);
         self->sizes[i] = self->ok ? size.QuadPart : 0;
         self->length += self->sizes[i];
@@ -480,6 +486,7 @@ EXPORT BOOL WINAPI RawCap_CreateConverter(Object *stream, LPCWSTR file, Object *
         return FALSE;
     self->file = _wcsdup(file);
     self->stream = stream;
+    self->total = StreamLength(stream);
     Object_AddRef(stream);
     *out = &self->base;
     return TRUE;
