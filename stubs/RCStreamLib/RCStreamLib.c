@@ -200,7 +200,6 @@ static HRESULT STDMETHODCALLTYPE Converter_Process(Converter *self, HANDLE cance
         free(buf);
         return S_OK;
     }
-    InterlockedExchange64(&self->total, StreamLength(self->stream));
     InterlockedExchange64(&self->done, 0);
     *ret = StreamSeek(self->stream, 0) ? ERROR_SUCCESS : ERROR_READ_FAULT;
     while (*ret == ERROR_SUCCESS && self->done < self->total) {

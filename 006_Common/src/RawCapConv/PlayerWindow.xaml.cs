@@ -143,12 +143,10 @@ namespace RawCapConv {
 		}
 
 		private void Window_Closing( object sender, CancelEventArgs e ) {
-			// Closing only hides the window and unchecks the main window's Player toggle; the
-			// window is destroyed with its owner.
-			MainWindow.g_Instance.ToggleButton_Player.IsChecked = false;
-			SetSource( null );
+			// Closing only unchecks the main window's Player toggle, which hides the window and
+			// unbinds its stream; the window is destroyed with its owner.
 			e.Cancel = true;
-			Hide();
+			MainWindow.g_Instance.ToggleButton_Player.IsChecked = false;
 		}
 
 		private void Window_Closed( object sender, EventArgs e ) {
