@@ -19,13 +19,15 @@ namespace Tests
             public long MoviAt;
             public (long offset, uint size)[] Video, Audio;
 
-            public BrokenAvi(int frames)
+            /// <summary>Without openDml, a plain AVI: no indx in the stream lists and no odml list.</summary>
+            public BrokenAvi(int frames, bool openDml = true)
             {
+                var none = new byte[0];
                 var hdrl = List("LIST", "hdrl",
                     Chunk("avih", U32(33333, 0, 0, 0x10, 0, 0, 0, 0, 64, 48, 0, 0, 0, 0)),
-                    List("LIST", "strl", Strh("vids", 1, 30, 0), VideoStrf(64, 48, "DIB "), Indx("00dc", 4)),
-                    List("LIST", "strl", Strh("auds", 4, 176400, 0, sampleSize: 4), PcmStrf(2, 44100, 16), Indx("01wb", 4)),
-                    List("LIST", "odml", Chunk("dmlh", new byte[248])));
+                    List("LIST", "strl", Strh("vids", 1, 30, 0), VideoStrf(64, 48, "DIB "), openDml ? Indx("00dc", 4) : none),
+                    List("LIST", "strl", Strh("auds", 4, 176400, 0, sampleSize: 4), PcmStrf(2, 44100, 16), openDml ? Indx("01wb", 4) : none),
+                    openDml ? List("LIST", "odml", Chunk("dmlh", new byte[248])) : none);
                 var junk = Chunk("JUNK", new byte[64]);
                 MoviAt = 12 + hdrl.Length + junk.Length;
                 var video = new System.Collections.Generic.List<(long, uint)>();
@@ -52,10 +54,10 @@ namespace Tests
             }
         }
 
-        static bool Repair(string src, string dest, bool overwrite, bool cancel = false)
+        static bool Repair(string src, string dest, bool overwrite, bool cancel = false, AVIFixer fixer = null)
         {
             bool? result = null;
-            var fixer = new AVIFixer();
+            fixer = fixer ?? new AVIFixer();
             fixer.CompleteProcess += ok => result = ok;
             Assert.True(fixer.Start(src, dest, overwrite));
             if (cancel)
@@ -133,12 +135,89 @@ namespace Tests
         }
 
         [Fact]
-        public void CancelReportsFailure()
+        public void CancelReportsFailureAndTheSameFixerRepairsAgain()
         {
             var src = Temp("long.avi");
             File.WriteAllBytes(src, new BrokenAvi(20000).File);
+            var fixer = new AVIFixer();
 
-            Assert.False(Repair(src, AVIFixer.GetDestFileName(src), false, cancel: true));
+            Assert.False(Repair(src, AVIFixer.GetDestFileName(src), false, cancel: true, fixer: fixer));
+            Assert.True(Repair(src, AVIFixer.GetDestFileName(src), false, fixer: fixer));
+        }
+
+        [Fact]
+        public void AWriteErrorReportsFailure()
+        {
+            var src = Temp("movie.avi");
+            File.WriteAllBytes(src, new BrokenAvi(100).File);
+
+            Assert.False(Repair(src, "/dev/full", false));
+        }
+
+        [Fact]
+        public void RepairsAPlainAviWithoutOpenDmlIndexes()
+        {
+            var avi = new BrokenAvi(3, openDml: false);
+            var src = Temp("plain.avi");
+            File.WriteAllBytes(src, avi.File);
+
+            Assert.True(Repair(src, null, true));
+
+            var file = File.ReadAllBytes(src);
+            Assert.Equal(file.Length, (long)Get(file, 4) + 8);
+            Assert.Equal(3u, Get(file, Find(file, "avih")[0] + 8 + 16));
+            Assert.Equal(5u * 16, Get(file, Find(file, "idx1").Single() + 4));
+            Assert.Empty(Find(file, "ix00"));
+        }
+
+        /// <summary>
+        /// The first RIFF has room for the video's ix00 but not for the audio's ix01 after it, so the
+        /// ix01 goes into a new AVIX segment. The 1 GiB file is sparse: only headers are written.
+        /// </summary>
+        [Fact]
+        public void AnIndexThatNoLongerFitsTheFirstRiffStartsAnAvixSegment()
+        {
+            const long limit = 1L << 30;
+            var head = new BrokenAvi(0).File;
+            long moviAt = head.Length - 12;
+            // idx1 (8 + 5 * 16) and the one-entry ix00 (40) leave 16 bytes: less than an ix01 header.
+            long fileLength = limit - 88 - 40 - 16;
+            long audioAt = fileLength - 4 * 408;
+            var src = Temp("big.avi");
+            using (var stream = new FileStream(src, FileMode.Create))
+            {
+                stream.Write(head, 0, head.Length);
+                var video = Chunk("00dc");
+                Put(video, 4, (uint)(audioAt - moviAt - 12 - 8));
+                stream.Write(video, 0, video.Length);
+                stream.Seek(audioAt, SeekOrigin.Begin);
+                for (int i = 0; i < 4; i++)
+                {
+                    var sound = Chunk("01wb", new byte[400]);
+                    stream.Write(sound, 0, sound.Length);
+                }
+            }
+            try
+            {
+                Assert.True(Repair(src, null, true));
+
+                var word = new byte[12];
+                using (var stream = new FileStream(src, FileMode.Open, FileAccess.Read))
+                {
+                    stream.Seek(4, SeekOrigin.Begin);
+                    stream.Read(word, 0, 4);
+                    long riffEnd = Get(word, 0) + 8;
+                    Assert.True(riffEnd <= limit);
+                    stream.Seek(riffEnd, SeekOrigin.Begin);
+                    stream.Read(word, 0, 12);
+                }
+                Assert.Equal(FCC("RIFF"), Get(word, 0));
+                Assert.Equal(FCC("AVIX"), Get(word, 8));
+            }
+            finally
+            {
+                File.Delete(src);
+            }
         }
     }
 }

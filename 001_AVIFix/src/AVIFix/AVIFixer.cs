@@ -45,85 +45,93 @@ namespace AVIFix
 
         private void Process()
         {
-            m_Reader = new ChunkReader();
-            BaseChunk[] chunks = m_Reader.WalkChunk(m_SrcStream);
-            // On cancel during the walk, m_Reader stays set, so Progress keeps reporting the
-            // reading half.
-            if (m_Cancel) goto _Exit;
-            // Clearing the reader under the lock keeps Cancel from calling into a reader that is
-            // being dropped.
-            lock (this)
+            bool failed = false;
+            try
             {
-                m_Reader = null;
-            }
+                m_Reader = new ChunkReader();
+                BaseChunk[] chunks = m_Reader.WalkChunk(m_SrcStream);
+                // On cancel during the walk, m_Reader stays set, so Progress keeps reporting the
+                // reading half.
+                if (m_Cancel) goto _Exit;
+                // Clearing the reader under the lock keeps Cancel from calling into a reader that is
+                // being dropped.
+                lock (this)
+                {
+                    m_Reader = null;
+                }
 
-            BinaryWriter writer;
-            if (m_DestStream != null)
-            {
-                // 上書きではない場合はファイルをコピーする
-                byte[] buf = new byte[BufSize];
-                // The copy starts from byte 0 so the destination gets the whole file first; chunks
-                // are then written over it at their offsets.
-                m_SrcStream.Seek(0, SeekOrigin.Begin);
-                long left = m_SrcStream.Length;
-                long size = left;
-                while (left > 0)
+                BinaryWriter writer;
+                if (m_DestStream != null)
+                {
+                    // 上書きではない場合はファイルをコピーする
+                    byte[] buf = new byte[BufSize];
+                    // The copy starts from byte 0 so the destination gets the whole file first; chunks
+                    // are then written over it at their offsets.
+                    m_SrcStream.Seek(0, SeekOrigin.Begin);
+                    long left = m_SrcStream.Length;
+                    long size = left;
+                    while (left > 0)
+                    {
+                        if (m_Cancel) goto _Exit;
+                        // The copy has no zero-length guard: an empty source never enters the loop, so
+                        // the division is not reached.
+                        m_WriteProgress = (float)(size - left) / (float)size;
+                        int bytes;
+                        if (left > BufSize)
+                            bytes = BufSize;
+                        else
+                            bytes = (int)(left);
+                        left -= bytes;
+                        // The return value of Read is not checked; each pass assumes the full count
+                        // was read.
+                        m_SrcStream.Read(buf, 0, bytes);
+                        m_DestStream.Write(buf, 0, bytes);
+                    }
+                    writer = new BinaryWriter(m_DestStream);
+                }
+                else
+                {
+                    writer = new BinaryWriter(m_SrcStream);
+                }
+
+                if (m_Cancel) goto _Exit;
+
+                // Chunks seek to their own offsets before writing, so this order only matters where
+                // chunks overlap.
+                for (int i = 0; i < chunks.Length; i++)
                 {
                     if (m_Cancel) goto _Exit;
-                    // The copy has no zero-length guard: an empty source never enters the loop, so
-                    // the division is not reached.
-                    m_WriteProgress = (float)(size - left) / (float)size;
-                    int bytes;
-                    if (left > BufSize)
-                        bytes = BufSize;
-                    else
-                        bytes = (int)(left);
-                    left -= bytes;
-                    // The return value of Read is not checked; each pass assumes the full count
-                    // was read.
-                    m_SrcStream.Read(buf, 0, bytes);
-                    m_DestStream.Write(buf, 0, bytes);
+                    chunks[i].Write(writer);
                 }
-                writer = new BinaryWriter(m_DestStream);
+
+                if (chunks.Length == 0)
+                    goto _Exit;
+
+
+                // 余剰なサイズを調整する
+                BaseChunk last = chunks[chunks.Length-1];
+                // The new end is the last top-level chunk's header (8 bytes) plus its size, e.g.
+                // offset 0 and size 1000 give 1008.
+                long end = last.Offset + last.Size + 8;
+
+                // Only a longer stream is cut; a shorter one is left as is.
+                if (writer.BaseStream.Length > end)
+                {
+                    //部分的に上書きしていた場合は余剰なサイズを切断する
+                    writer.BaseStream.SetLength(end);
+                }
             }
-            else
+            catch (IOException)
             {
-                writer = new BinaryWriter(m_SrcStream);
+                failed = true;
             }
 
-            if (m_Cancel) goto _Exit;
-
-            // Chunks seek to their own offsets before writing, so this order only matters where
-            // chunks overlap.
-            for (int i = 0; i < chunks.Length; i++)
-            {
-                if (m_Cancel) goto _Exit;
-                chunks[i].Write(writer);
-            }
-
-            if (chunks.Length == 0)
-                goto _Exit;
-
-
-            // 余剰なサイズを調整する
-            BaseChunk last = chunks[chunks.Length-1];
-            // The new end is the last top-level chunk's header (8 bytes) plus its size, e.g.
-            // offset 0 and size 1000 give 1008.
-            long end = last.Offset + last.Size + 8;
-
-            // Only a longer stream is cut; a shorter one is left as is.
-            if (writer.BaseStream.Length > end)
-            {
-                //部分的に上書きしていた場合は余剰なサイズを切断する
-                writer.BaseStream.SetLength(end);
-            }
-
-            // Every path, cancelled or not, reaches the callback; success is reported as the
-            // opposite of the cancel flag.
+            // Every path, cancelled, failed or not, reaches the callback; success is reported only
+            // when the run was neither cancelled nor stopped by an I/O error.
             _Exit:
 
             if (CompleteProcess != null)
-                CompleteProcess(!m_Cancel);
+                CompleteProcess(!m_Cancel && !failed);
 
         }
 
@@ -146,6 +154,7 @@ namespace AVIFix
 
                 m_Reader = null;
                 m_WriteProgress = 0;
+                m_Cancel = false;
 
                 if (overwrite)
                 {
@@ -211,19 +220,26 @@ namespace AVIFix
 
         /// <summary>
         /// Streams are not closed by Process; the owner must call Dispose, after Fin, to release
-        /// the files.
+        /// the files. A write that failed in Process fails again here when the stream flushes; the
+        /// file is released all the same, and the run was already reported as failed.
         /// </summary>
         public void Dispose()
         {
-            if (m_SrcStream != null)
+            try
             {
-                m_SrcStream.Dispose();
-                m_SrcStream = null;
+                if (m_SrcStream != null)
+                {
+                    m_SrcStream.Dispose();
+                    m_SrcStream = null;
+                }
+                if (m_DestStream != null)
+                {
+                    m_DestStream.Dispose();
+                    m_DestStream = null;
+                }
             }
-            if (m_DestStream != null)
+            catch (IOException)
             {
-                m_DestStream.Dispose();
-                m_DestStream = null;
             }
         }
     }

@@ -126,9 +126,8 @@ namespace AVIFix
 			} while(ret && !m_Cancel);
 
 			if((m_RootList.Count != 0) && ( m_Chunk_avih != null) && !m_Cancel){
-				// When the file has no dmlh chunk, one is created inside the odml list. This
-				// assumes an odml list exists in hdrl; if it does not, m_dmlhChunk stays null and
-				// the next line throws.
+				// When the file has no dmlh chunk, one is created inside the odml list. A plain AVI
+				// whose hdrl has no odml list keeps no dmlh, so there is no total to set.
 				if (m_dmlhChunk == null) {
 					foreach (var chunk in m_Chunk_hdrl.Chunks) {
 						if (chunk is ContainerChunk && ((ContainerChunk)chunk).ListFCC == ckid_odml) {
@@ -141,7 +140,8 @@ namespace AVIFix
 
 				// Frame counts come from the 00dc chunks actually found, so a truncated file
 				// reports only the frames it still holds.
-				m_dmlhChunk.SetLength((UInt32)m_VideoStream.Count);
+				if (m_dmlhChunk != null)
+					m_dmlhChunk.SetLength((UInt32)m_VideoStream.Count);
 
 
 				m_Chunk_avih.SetLength((UInt32)m_VideoStream.Count);
@@ -321,10 +321,12 @@ namespace AVIFix
 		/// <summary>
 		/// Writes standard index chunks (ix##) for one stream at the end of the last movi list,
 		/// each limited to the room left in the segment, and registers each one in the stream's
-		/// indx super index. IndexChunk must be non-null.
+		/// indx super index. A stream without an indx (a plain AVI) gets no ix## chunks.
 		/// </summary>
 		private void BuildIndex(List<DataChunk> ChunkList, uint fcc, uint ChunkID, Chunk_indx IndexChunk)
 		{
+			if (IndexChunk == null)
+				return;
 			uint chunkIndex = 0;
 			uint RestSize = m_Limit - m_ChunkSize;
 			AVISTDINDEX index = new AVISTDINDEX();
@@ -373,6 +375,7 @@ namespace AVIFix
 
 				UInt32 SizeDiff = mdatChunk.Size + 8;
 				m_LastMoviChunk.IncSize(SizeDiff);
+				m_ChunkSize += SizeDiff;
 				((ContainerChunk)m_RootList[m_RootList.Count - 1]).UpdateSizeSelf();
 
 				IndexChunk.AddIndexData((ulong)IndexChunkPos, SizeDiff, SampleSize);

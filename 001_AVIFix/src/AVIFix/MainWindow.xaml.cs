@@ -25,6 +25,9 @@ namespace AVIFix
 		[DllImport("Shell32.dll")]
 		private static extern IntPtr ExtractIcon(IntPtr hInst, string lpszExeFileName, uint nIconIndex);
 
+		[DllImport("User32.dll")]
+		private static extern bool DestroyIcon(IntPtr hIcon);
+
 		private AVIFixer m_AVIFixer;
 
 		private DispatcherTimer m_Timer;
@@ -45,6 +48,7 @@ namespace AVIFix
 			var hIcon = ExtractIcon(IntPtr.Zero, assembly.Location, 0);
 			if (hIcon != IntPtr.Zero){
 				Icon = Imaging.CreateBitmapSourceFromHIcon(hIcon, Int32Rect.Empty, System.Windows.Media.Imaging.BitmapSizeOptions.FromEmptyOptions());
+				DestroyIcon(hIcon);
 			}
 
 			Button_Repair.Content = Application.Current.FindResource("String_Repair");
