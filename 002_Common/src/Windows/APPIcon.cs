@@ -16,6 +16,9 @@ namespace Common.Windows
         [DllImport("shell32.dll")]
         private static extern IntPtr ExtractIcon(IntPtr hInst, string lpszExeFileName, uint nIconIndex);
 
+        [DllImport("user32.dll")]
+        private static extern bool DestroyIcon(IntPtr hIcon);
+
         public static IntPtr GetIconHandle(string path)
         {
             // Index 0 asks for the first icon in the file; the result is zero when the file has no
@@ -29,10 +32,13 @@ namespace Common.Windows
 
             if (hIcon != IntPtr.Zero)
             {
-                return System.Windows.Interop.Imaging.CreateBitmapSourceFromHIcon(
+                var image = System.Windows.Interop.Imaging.CreateBitmapSourceFromHIcon(
                         hIcon,
                         Int32Rect.Empty,
                         System.Windows.Media.Imaging.BitmapSizeOptions.FromEmptyOptions());
+                // The image holds its own copy of the pixels, so the handle is released at once.
+                DestroyIcon(hIcon);
+                return image;
             }
 
             // Null leaves the caller to cope with a file that has no icon.

@@ -17,10 +17,7 @@ namespace Common.Windows
         private const uint FILE_MAP_WRITE = 0x2;
         private const uint FILE_MAP_READ = 0x4;
 
-        [DllImport(Kernel32LIB)]
-        private static extern uint GetLastError();
-
-        [DllImport(Kernel32LIB)]
+        [DllImport(Kernel32LIB, SetLastError = true)]
         private static extern IntPtr CreateFileMapping(
            IntPtr hFile, IntPtr lpAttributes, uint flProtect,
            uint dwMaximumSizeHigh, uint dwMaximumSizeLow, string lpName);
@@ -58,9 +55,9 @@ namespace Common.Windows
                 // A handle of -1 backs the mapping with the page file instead of a disk file; four
                 // bytes hold the first process's window handle.
                 m_File = CreateFileMapping(new IntPtr(-1), IntPtr.Zero, PAGE_READWRITE, 0, 4, name );
-                // GetLastError must be read straight after CreateFileMapping, before any other
-                // call can overwrite it.
-                m_FirstProcess = GetLastError() != ERROR_ALREADY_EXISTS && m_File!=IntPtr.Zero;
+                // The marshaler saves CreateFileMapping's last error before any other call can
+                // overwrite it.
+                m_FirstProcess = Marshal.GetLastWin32Error() != ERROR_ALREADY_EXISTS && m_File!=IntPtr.Zero;
                 
                 // Every process registering the same string gets the same message number, so
                 // sender and receiver agree without sharing it.

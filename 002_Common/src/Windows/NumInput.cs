@@ -1,6 +1,7 @@
 using System;
 using System.Text;
 using System.ComponentModel;
+using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
@@ -550,11 +551,11 @@ namespace Common.Windows
 			{
 				if (numinput.Format != "")
 				{
-					return ((double)value).ToString(numinput.Format);
+					return ((double)value).ToString(numinput.Format, CultureInfo.InvariantCulture);
 				}
 				else
 				{
-					return ((double)value).ToString();
+					return ((double)value).ToString(CultureInfo.InvariantCulture);
 				}
 			}
 
@@ -585,11 +586,13 @@ namespace Common.Windows
 			else
 			{
 				double d;
-				if (double.TryParse((string)value, out d))
+				// The filters allow only '.' as the decimal point, so the text is read and written in
+				// the invariant culture whatever the system's culture is.
+				if (double.TryParse((string)value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out d))
 				{
 					if (numinput.Format != "")
 					{
-						d = double.Parse(d.ToString(numinput.Format));
+						d = double.Parse(d.ToString(numinput.Format, CultureInfo.InvariantCulture), CultureInfo.InvariantCulture);
 					}
 
 					if (numinput.Minimum <= d && d <= numinput.Maximum)

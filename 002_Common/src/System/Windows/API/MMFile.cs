@@ -40,11 +40,8 @@ namespace System.Windows.API
         [DllImport(Kernel32Lib)]
         private static extern bool CloseHandle(IntPtr hObject);
 
-        [DllImport(Kernel32Lib, CharSet = CharSet.Auto)]
+        [DllImport(Kernel32Lib, CharSet = CharSet.Auto, SetLastError = true)]
         static extern IntPtr CreateFileMapping(IntPtr hFile, IntPtr lpFileMappingAttributes, uint flProtect, uint dwMaximumSizeHigh, uint dwMaximumSizeLow, string lpName);
-
-        [DllImport(Kernel32Lib, EntryPoint = "GetLastError")]
-        private static extern int GetLastError();
 
         [DllImport(Kernel32Lib)]
         private static extern IntPtr MapViewOfFile(IntPtr hFileMappingObject,uint dwDesiredAccess, uint dwFileOffsetHigh, uint dwFileOffsetLow, uint dwNumberOfBytesToMap);
@@ -63,8 +60,9 @@ namespace System.Windows.API
             // -1を使うとPageFileを利用する  名前が既存なら既存を取る
 
             m_File = CreateFileMapping(INVALID_HANDLE_VALUE, IntPtr.Zero, PAGE_READWRITE | SEC_COMMIT, 0, size, name);
-            // Read at once, before anything else can overwrite the last error.
-            int err = GetLastError();
+            // The marshaler saves the last error right after the call, before the runtime can
+            // overwrite it.
+            int err = Marshal.GetLastWin32Error();
 
             if (m_File == IntPtr.Zero)
             {
