@@ -16,6 +16,9 @@ namespace Common.Windows
         [DllImport("shell32.dll")]
         private static extern IntPtr ExtractIcon(IntPtr hInst, String lpszExeFileName, UInt32 nIconIndex);
 
+        [DllImport("user32.dll")]
+        private static extern bool DestroyIcon(IntPtr hIcon);
+
         /// <summary>
         /// Index 0 asks for the first icon in the file.
         /// </summary>
@@ -33,10 +36,13 @@ namespace Common.Windows
             IntPtr handle = GetIconHandle(path);
             if (handle != IntPtr.Zero)
             {
-                return Imaging.CreateBitmapSourceFromHIcon(
+                var image = Imaging.CreateBitmapSourceFromHIcon(
                     handle,
                     Int32Rect.Empty,
                     BitmapSizeOptions.FromEmptyOptions());
+                // The image holds its own copy of the pixels, so the handle is released at once.
+                DestroyIcon(handle);
+                return image;
             }
             else
             {

@@ -11,6 +11,9 @@ namespace Common.Windows
         [DllImport("shell32.dll", EntryPoint = "ExtractIcon")]
         static extern IntPtr ExtractIcon(IntPtr hInst, string lpszExeFileName, uint nIconIndex);
 
+        [DllImport("user32.dll")]
+        static extern bool DestroyIcon(IntPtr hIcon);
+
         /// <summary>
         /// Icon index 0 is the first icon in the file. Zero is returned when there is none.
         /// </summary>
@@ -23,7 +26,12 @@ namespace Common.Windows
         {
             IntPtr Handle = GetIconHandle(path);
             if (Handle != IntPtr.Zero)
-                return System.Windows.Interop.Imaging.CreateBitmapSourceFromHIcon(Handle, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
+            {
+                // The image holds its own copy of the pixels, so the handle is released at once.
+                var image = System.Windows.Interop.Imaging.CreateBitmapSourceFromHIcon(Handle, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
+                DestroyIcon(Handle);
+                return image;
+            }
             return null;
         }
 

@@ -14,6 +14,9 @@ namespace Common.Windows
 		[DllImport("shell32.dll")]
 		static extern IntPtr ExtractIcon(IntPtr hInst, string lpszExeFileName, uint nIconIndex);
 
+		[DllImport("user32.dll")]
+		static extern bool DestroyIcon(IntPtr hIcon);
+
 		#endregion
 
 		public static IntPtr GetIconHandle( string path )
@@ -24,7 +27,10 @@ namespace Common.Windows
 		public static BitmapSource GetIconImage( string path ){
 			IntPtr handle = GetIconHandle( path );
 			if( handle != IntPtr.Zero ){
-				return Imaging.CreateBitmapSourceFromHIcon( handle, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions() );
+				// The image holds its own copy of the pixels, so the handle is released at once.
+				var image = Imaging.CreateBitmapSourceFromHIcon( handle, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions() );
+				DestroyIcon( handle );
+				return image;
 			}
 			return null;
 		}
