@@ -16,15 +16,13 @@ namespace Common.Windows
         /// </summary>
         public const string Kernel32LIB = "kernel32.dll";
         const uint ERROR_ALREADY_EXISTS  = 183;
-        [DllImport(Kernel32LIB)]
-        static extern uint GetLastError();
 
         const uint PAGE_READWRITE = 0x04
             , FILE_MAP_WRITE = 0x0002
             , FILE_MAP_READ = 0x0004
             ;
 
-        [DllImport(Kernel32LIB)]
+        [DllImport(Kernel32LIB, SetLastError = true)]
         static extern IntPtr CreateFileMapping(IntPtr hFile, IntPtr lpAttributes, uint flProtect, uint dwMaximumSizeHigh, uint dwMaximumSizeLow, string lpName);
 
         [DllImport(Kernel32LIB)]
@@ -57,9 +55,9 @@ namespace Common.Windows
                 // A handle of -1 backs the mapping with the paging file; when another process
                 // already created the same name this returns that existing mapping.
                 m_File = CreateFileMapping(new IntPtr(-1), IntPtr.Zero, PAGE_READWRITE, 0, 4, name);
-                // GetLastError must be read straight after CreateFileMapping, before any other
-                // call can overwrite it.
-                m_FirstProcess = GetLastError() != ERROR_ALREADY_EXISTS && m_File != IntPtr.Zero;
+                // The marshaler saves CreateFileMapping's last error before any other call can
+                // overwrite it.
+                m_FirstProcess = Marshal.GetLastWin32Error() != ERROR_ALREADY_EXISTS && m_File != IntPtr.Zero;
                 // Both processes register the same string, so they get the same message number to
                 // send and to match.
                 m_Msg = (int)RegisterWindowMessage(name + "_NotifyMessage");
