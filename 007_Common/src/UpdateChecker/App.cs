@@ -28,17 +28,12 @@ namespace UpdateChecker
         /// <summary>コンポーネントの読み込み済みフラグ</summary>
         private bool _contentLoaded;
 
-        /// <summary>システムエラーコードの取得</summary>
-        /// <returns>システムエラーコードをUInt32で返す。</returns>
-        [DllImport(Kernel32LIB)]
-        private static extern UInt32 GetLastError();
-
         /// <summary>ミューテックスオブジェクトを作る</summary>
         /// <param name="lpMutexAttributes">セキュリティ属性へのポインタ</param>
         /// <param name="bInitialOwner">作成者を所有者とするかどうか</param>
         /// <param name="lpName">オブジェクトのName</param>
         /// <returns>オブジェクトのハンドル</returns>
-        [DllImport(Kernel32LIB)]
+        [DllImport(Kernel32LIB, SetLastError = true)]
         private static extern IntPtr CreateMutex(IntPtr lpMutexAttributes, bool bInitialOwner, string lpName);
 
         /// <summary>オブジェクトを閉じる</summary>
@@ -66,7 +61,8 @@ namespace UpdateChecker
                 }
 
                 this.Resources["String_Title"] = core.Title;
-                UInt32 hr = GetLastError();
+                // CreateMutex's own last error, saved by the marshaler right after the call.
+                UInt32 hr = (UInt32)Marshal.GetLastWin32Error();
                 try
                 {
                     if (hr == ERROR_ALREADY_EXISTS)
@@ -104,7 +100,12 @@ namespace UpdateChecker
                 }
                 finally
                 {
-                    CloseHandle(ap);
+                    // While the notice is shown the mutex stays open, so that another start sees
+                    // this one; the system closes it when the process ends.
+                    if (doShutdown)
+                    {
+                        CloseHandle(ap);
+                    }
                 }
             }
             finally
