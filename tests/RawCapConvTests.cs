@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using RawCapConvApp::RawCapConv;
+using RawCapConvApp::Common.Configuration;
 using Xunit;
 using static Tests.Riff;
 
@@ -94,7 +95,11 @@ namespace Tests
         public void TakesTheModeFromTheFirstFrameOfFourBytesWhenTheHeaderHasNone()
         {
             var mode = BitConverter.GetBytes((uint)(CompressMode.Compress | CompressMode.A8R8G8B8));
-            var reader = Read(Avi(0, new[] { new byte[2], Cat(mode, new byte[4]) }));
+            var file = Avi(0, new[] { new byte[2], Cat(mode, new byte[4]) });
+            // The first frame is marked as a delta frame: the top bit of its size in ix00.
+            long sizeAt = Find(file, "ix00")[0] + 36;
+            Put(file, sizeAt, Get(file, sizeAt) | 0x80000000);
+            var reader = Read(file);
 
             Assert.Equal("64x48 [D3DFMT_A8R8G8B8 | FrameCompress] 29.970fps", reader.Description);
         }
@@ -108,6 +113,34 @@ namespace Tests
             var file = Avi(1, new[] { new byte[8] });
             Put(file, Find(file, "indx")[0] + 32, (uint)file.Length);
             Assert.Throws<ApplicationException>(() => Read(file));
+        }
+    }
+
+    /// <summary>A top-level class, as the program's own Settings: its full name becomes an element name.</summary>
+    class TestSettings : System.Configuration.ApplicationSettingsBase
+    {
+        [System.Configuration.UserScopedSetting, System.Configuration.DefaultSettingValue("none")]
+        public string Text { get { return (string)this["Text"]; } set { this["Text"] = value; } }
+
+        [System.Configuration.UserScopedSetting, System.Configuration.SettingsSerializeAs(System.Configuration.SettingsSerializeAs.Xml)]
+        public string[] Names { get { return (string[])this["Names"]; } set { this["Names"] = value; } }
+    }
+
+    public class AppSettingExTests
+    {
+        [Fact]
+        public void SavedSettingsLoadBackOverAFileWithoutDeclaration()
+        {
+            var file = Temp("user.config");
+            File.WriteAllText(file, "<configuration><userSettings /></configuration>");
+            var saved = new TestSettings { Text = "text", Names = new[] { "a", "b" } };
+
+            AppSettingEx.Save(saved, file);
+
+            var loaded = new TestSettings();
+            AppSettingEx.Load(loaded, file);
+            Assert.Equal("text", loaded.Text);
+            Assert.Equal(new[] { "a", "b" }, loaded.Names);
         }
     }
 }

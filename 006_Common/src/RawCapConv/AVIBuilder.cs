@@ -91,8 +91,9 @@ namespace RawCapConv
         }
 
         /// <summary>
-        /// Only the UI thread waits for the workers, pumping messages so events raised through the
-        /// dispatcher can still complete.
+        /// The UI thread waits for the workers while pumping messages, so events raised through the
+        /// dispatcher can still complete. Another thread waits plainly, but the converter thread
+        /// itself (a FinBuilder handler) does not wait for its own end.
         /// </summary>
         public void Cancel()
         {
@@ -116,6 +117,18 @@ namespace RawCapConv
                     {
                         Common.Windows.MessagePump.Process();
                     }
+                }
+            }
+            else
+            {
+                if (m_Thread != null && m_Thread != Thread.CurrentThread)
+                {
+                    m_Thread.Join();
+                }
+                m_Running = false;
+                if (m_Thread2 != null)
+                {
+                    m_Thread2.Join();
                 }
             }
         }

@@ -278,9 +278,10 @@ namespace RawCapConv {
 
 					//フレームデータの位置とサイズ
 					AVIReaderPointer	map;
-					// Entry offsets are relative to the base offset of their own standard index.
+					// Entry offsets are relative to the base offset of their own standard index. The
+					// size's top bit marks a delta frame and is not part of the size.
 					map.Offset 	= baseOffset + br.ReadUInt32();
-					map.Size	= br.ReadUInt32();
+					map.Size	= br.ReadUInt32() & 0x7FFFFFFF;
 
 					m_FrameIndex.Add( map );
 				}

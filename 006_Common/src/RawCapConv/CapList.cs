@@ -46,6 +46,7 @@ namespace RawCapConv {
 				}
 			} finally {
 				g_Mutex.ReleaseMutex();
+				g_Mutex.Dispose();
 			}
 		}
 
@@ -77,6 +78,7 @@ namespace RawCapConv {
 				}
 			} finally {
 				g_Mutex.ReleaseMutex();
+				g_Mutex.Dispose();
 			}
 		}
 
@@ -98,6 +100,7 @@ namespace RawCapConv {
 				}
 			} finally {
 				g_Mutex.ReleaseMutex();
+				g_Mutex.Dispose();
 			}
 		}
 

@@ -45,9 +45,10 @@ namespace RawCapConv
                     {
                         foreach (var x in m_List)
                         {
-                            // Items that already have thumbnails, or are already queued, are
-                            // skipped so enabling twice does not render twice.
-                            if (x.CanBuild && x.Thumbnail.Count == 0 && !m_RenderList.Contains(x))
+                            // Items whose thumbnails are all rendered, or are already queued, are
+                            // skipped so enabling twice does not render twice. An item stopped
+                            // mid-render still has empty slots and is queued again.
+                            if (x.CanBuild && (x.Thumbnail.Count == 0 || x.Thumbnail.Contains(null)) && !m_RenderList.Contains(x))
                             {
                                 m_RenderList.Enqueue(x);
                             }
@@ -431,6 +432,7 @@ namespace RawCapConv
                 {
                     Common.Windows.MessagePump.Process();
                 }
+                m_RenderThreadGate.Close();
             }
         }
     }

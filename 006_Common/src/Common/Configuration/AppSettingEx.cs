@@ -166,8 +166,9 @@ namespace Common.Configuration
                         break;
                     }
                 }
+                // The declaration must come first, before any root element the file already has.
                 if (!HasDeclaration)
-                    Doc.AppendChild(Doc.CreateXmlDeclaration("1.0", "utf-8", null));
+                    Doc.InsertBefore(Doc.CreateXmlDeclaration("1.0", "utf-8", null), Doc.FirstChild);
 
                 XmlNode SettingsNode = ForceCreateNode(Doc, Doc, "configuration");
                 SettingsNode = ForceCreateNode(Doc, SettingsNode, "userSettings");
@@ -196,10 +197,9 @@ namespace Common.Configuration
                         NameAttr.Value = PropertyValue.Name;
                         SettingElement.Attributes.Append(NameAttr);
                         XmlAttribute SerializeAsAttr = Doc.CreateAttribute("serializeAs");
-                        // New elements are always written as "String", while existing ones take
-                        // the property's mode. On Load, a property that is not String mode is
-                        // skipped.
-                        SerializeAsAttr.Value = "String";
+                        // New elements take the property's mode, as existing ones do, so that Load
+                        // finds the mode it expects.
+                        SerializeAsAttr.Value = PropertyValue.Property.SerializeAs.ToString();
                         SettingElement.Attributes.Append(SerializeAsAttr);
                         SettingsNode.AppendChild(SettingElement);
                     }

@@ -37,7 +37,7 @@ namespace Common.Localize
 
             foreach (string Arg in Args)
             {
-                string Upper = Arg.ToUpper();
+                string Upper = Arg.ToUpperInvariant();
                 // The prefix test is case-insensitive, but the value is taken from the original
                 // argument to keep its case.
                 if (Upper.IndexOf("/LANG:") == 0)

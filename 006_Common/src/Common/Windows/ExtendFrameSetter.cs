@@ -189,8 +189,8 @@ namespace Common.Windows
             DependencyProperty.Register("UnGlassBackground", typeof(Brush), typeof(ExtendFrameSetter), new FrameworkPropertyMetadata(Brushes.Transparent, StyleChanged));
 
         /// <summary>
-        /// Property changes made before a root window is found are skipped and applied later by the
-        /// window hook.
+        /// Property changes made before a root window is found are skipped; the style is applied
+        /// once the window's handle exists.
         /// </summary>
         static void StyleChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
@@ -239,6 +239,7 @@ namespace Common.Windows
             {
                 hwndSource.AddHook(HwndSourceHook);
             }
+            InitStyle();
         }
 
         IntPtr HwndSourceHook(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)

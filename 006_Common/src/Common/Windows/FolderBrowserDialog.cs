@@ -103,6 +103,9 @@ namespace Common.Windows
 
 		[DllImport(shell32, CharSet=CharSet.Auto)]
 		static extern IntPtr SHSimpleIDListFromPath(string pszPath);
+
+		[DllImport(shell32)]
+		static extern int SHGetSpecialFolderLocation(IntPtr hwndOwner, int nFolder, out IntPtr ppidl);
 		
 		//===========================================================================
 		// Constructor
@@ -138,7 +141,10 @@ namespace Common.Windows
             IntPtr mem = Marshal.AllocCoTaskMem(4096);
 			try
 			{
+				// SpecialFolder values are the shell's CSIDL numbers; on failure the root stays
+				// zero, the desktop.
 				IntPtr pidlRoot = IntPtr.Zero;
+				SHGetSpecialFolderLocation(hwndOwner, (int)m_RootFolder, out pidlRoot);
 
 				// Construct a BROWSEINFO
 				BROWSEINFO bi = new BROWSEINFO();
@@ -166,6 +172,7 @@ namespace Common.Windows
 				
 				// Show the dialog
 				IntPtr pidlRet = SHBrowseForFolder(ref bi);
+				Marshal.FreeCoTaskMem(pidlRoot);
 				if (pidlRet != IntPtr.Zero)
 				{
 					// Get the name of the folder and put it in the descriptor.

@@ -67,6 +67,7 @@ namespace Common.Windows
         protected override void Dispose(bool disposing)
         {
             Cleanup();
+            base.Dispose(disposing);
         }
     }
 }

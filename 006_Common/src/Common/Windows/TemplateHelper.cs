@@ -68,7 +68,9 @@ namespace Common.Windows
                 // visual-tree order.
                 foreach (ContentPresenter child in FindVisualChild<ContentPresenter>(container))
                 {
-                    object ctrl = child.ContentTemplate.FindName(name, child);                    
+                    // A presenter without an explicit template (an implicit data-type template, or
+                    // none) is skipped.
+                    object ctrl = child.ContentTemplate?.FindName(name, child);
                     if (ctrl != null)
                         return ctrl;
                 }
