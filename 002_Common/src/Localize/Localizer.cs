@@ -65,7 +65,7 @@ namespace Common.Localize
             {
                 // Switches are matched in upper case, while the values after them keep the text as
                 // typed.
-                string s = arg.ToUpper();
+                string s = arg.ToUpperInvariant();
                 if (s.IndexOf("/LANG:") == 0)
                 {
                     // "/LANG:" is six characters, so everything after it is the language name.

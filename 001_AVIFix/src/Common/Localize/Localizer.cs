@@ -56,7 +56,7 @@ namespace Common.Localize
          {
             // Switch names are matched without regard to case, but values are cut from the
             // original item so their case is kept.
-            string arg = item.ToUpper();
+            string arg = item.ToUpperInvariant();
             if (arg.IndexOf("/LANG:") == 0)
             {
                //アプリ起動時の言語

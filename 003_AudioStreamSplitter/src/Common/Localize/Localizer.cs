@@ -50,7 +50,7 @@ namespace Common.Localize
             {
                 // Matching uses an upper-cased copy, so switches are case-insensitive, but the
                 // language tag is cut from the original argument and keeps its case.
-                String upper = arg.ToUpper();
+                String upper = arg.ToUpperInvariant();
                 if (upper.IndexOf("/LANG:") == 0)
                 {
                     lang = arg.Substring("/LANG:".Length);

@@ -39,7 +39,7 @@ namespace Common.Localize
             bool run = false;
             foreach (String arg1 in Args)
             {
-                String arg = arg1.ToUpper();
+                String arg = arg1.ToUpperInvariant();
                 if (arg.IndexOf("/LANG:") == 0)
                 {
                     Lang = arg1.Substring(6);

@@ -25,7 +25,7 @@ namespace Common.Localize
 			bool mix = false;
 			bool ProcRun = false;
 			foreach( var arg in Args ){
-				var argU = arg.ToUpper();
+				var argU = arg.ToUpperInvariant();
 
 				if( argU.IndexOf( "/LANG:" ) == 0 ){
 					lang = arg.Substring(6);
