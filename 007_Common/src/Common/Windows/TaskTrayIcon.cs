@@ -164,6 +164,8 @@ namespace Common.Windows
         private static uint g_ID;
         /// <summary>OSバージョン</summary>
         private static readonly uint g_version;
+        /// <summary>NIF_SHOWTIP for callback version 4, else 0; sent with every tip.</summary>
+        private static readonly uint g_ShowTip;
         /// <summary>トレイアイコンのコールバックメッセージを格納する。</summary>
         private static readonly uint WM_NotifyShell;
 
@@ -333,6 +335,8 @@ namespace Common.Windows
             else
             {
                 g_version = NOTIFYICON_VERSION_4;
+                // Version 4 hides the standard tip unless NIF_SHOWTIP is given with it.
+                g_ShowTip = NIF_SHOWTIP;
             }
             NOTIFYICONDATA_SIZE = (uint)size;
 
@@ -610,7 +614,7 @@ namespace Common.Windows
                 data.cbSize = NOTIFYICONDATA_SIZE;
                 data.hWnd = m_Window.Handle;
                 data.uID = m_ID;
-                data.uFlags = NIF_TIP;
+                data.uFlags = NIF_TIP | g_ShowTip;
 
                 // A null or empty text leaves szTip unset, so the shell receives an empty tip.
                 if ((text != null) && (text.Length > 0))
@@ -949,10 +953,15 @@ namespace Common.Windows
             }
 
             // The image source's string form must be a URI that Application.GetResourceStream can
-            // resolve, such as a pack URI to an application resource. Otherwise res is null and
-            // nothing is registered.
-            Uri uri = new Uri(imageSource.ToString());
-            var res = Application.GetResourceStream(uri);
+            // resolve, such as a pack URI to an application resource. Otherwise (a file path, a
+            // missing resource) res is null and nothing is registered.
+            System.Windows.Resources.StreamResourceInfo res = null;
+            try
+            {
+                res = Application.GetResourceStream(new Uri(imageSource.ToString()));
+            }
+            catch
+            { }
             if (res == null)
             {
                 return (false);
@@ -962,6 +971,7 @@ namespace Common.Windows
             {
                 // The GDI icon lives only for this using block, and only its handle is given to
                 // the shell.
+                using (res.Stream)
                 using (Icon imgIcon = new Icon(res.Stream))
                 {
                     // Set once the icon has been decoded, before the shell call. From then on,
@@ -982,7 +992,7 @@ namespace Common.Windows
                         data.hIcon = imgIcon.Handle;
                         if (Shell_NotifyIcon(NIM_MODIFY, ref data) == true)
                         {
-                            return (false);
+                            return (true);
                         }
                         // The modify failed, so the entry is treated as gone and re-added below.
                         m_NeedRegister = true;
@@ -1005,7 +1015,7 @@ namespace Common.Windows
 
                     if ((data.szTip != null) && (data.szTip.Length > 0))
                     {
-                        data.uFlags |= NIF_TIP;
+                        data.uFlags |= NIF_TIP | g_ShowTip;
                     }
 
                     // The callback version chosen in the static constructor goes into uVersion on
@@ -1015,6 +1025,12 @@ namespace Common.Windows
                     // example while the taskbar is not yet running, the next UpdateIcon call tries
                     // NIM_ADD again.
                     m_NeedRegister = (Shell_NotifyIcon(NIM_ADD, ref data) == false);
+                    // The callback version takes effect only through NIM_SETVERSION. Until then
+                    // the shell uses the legacy callback, whose wParam is the icon id, not X and Y.
+                    if (m_NeedRegister == false)
+                    {
+                        Shell_NotifyIcon(NIM_SETVERSION, ref data);
+                    }
                 }
             }
             catch
