@@ -213,17 +213,17 @@ namespace AudioStreamSplitter
                                         length--;
                                         cur_pos++;
                                     }
-                                    // Copies in 4096-byte blocks, then the remainder.
+                                    // Copies in 4096-byte blocks, then the remainder; only the
+                                    // bytes actually read are written, so a file cut short adds
+                                    // no stale data.
                                     while (dw2 >= (UInt32)buf.Length)
                                     {
                                         dw2 -= (UInt32)buf.Length;
-                                        m_Reader.Read(buf, 0, buf.Length);
-                                        writer.Write(buf, 0, buf.Length);
+                                        writer.Write(buf, 0, m_Reader.Read(buf, 0, buf.Length));
                                     }
                                     if (dw2 > 0)
                                     {
-                                        m_Reader.Read(buf, 0, (int)dw2);
-                                        writer.Write(buf, 0, (int)dw2);
+                                        writer.Write(buf, 0, m_Reader.Read(buf, 0, (int)dw2));
                                     }
                                     if (bPad)
                                     {
@@ -466,16 +466,16 @@ namespace AudioStreamSplitter
                             
                             OffsetSize item = items[j2];
                             m_Reader.BaseStream.Seek(item.Offset, SeekOrigin.Begin);
+                            // Only the bytes actually read are written, so an entry past the end
+                            // of a cut file adds no stale data.
                             while ((UInt32)item.Size >= data2.Length)
                             {
                                 item.Size -= (UInt32)data2.Length;
-                                m_Reader.Read(data2, 0, data2.Length);
-                                writer.Write(data2, 0, data2.Length);
+                                writer.Write(data2, 0, m_Reader.Read(data2, 0, data2.Length));
                             }
                             if (item.Size > 0)
                             {
-                                m_Reader.Read(data2, 0, (Int32)item.Size);
-                                writer.Write(data2, 0, (Int32)item.Size);
+                                writer.Write(data2, 0, m_Reader.Read(data2, 0, (Int32)item.Size));
                             }
 
                             // Progress here is by item count.
