@@ -115,6 +115,7 @@ namespace Tests
             Assert.Equal(avi.File.Skip((int)avi.Video[4].offset).Take(109), file.Skip((int)avi.Video[4].offset).Take(109));
 
             var indx = Find(file, "indx");
+            Assert.Equal(FCC("00dc"), Get(file, indx[0] + 16));
             CheckStdIndex(file, indx[0], "ix00", avi.Video);
             CheckStdIndex(file, indx[1], "ix01", avi.Audio);
         }

@@ -493,9 +493,11 @@ namespace AVIFix
 						return true;
 
 					case ckid_indx:
+						// Skips wLongsPerEntry, the two type bytes and nEntriesInUse: only the chunk id
+						// is kept, as the entries are rebuilt.
 						reader.BaseStream.Seek(8, SeekOrigin.Current);
-						UInt32 nEntriesInUse = reader.ReadUInt32();
-						ret_chunk = new Chunk_indx(m_Offset, ckid_indx, size, nEntriesInUse);
+						UInt32 ChunkId = reader.ReadUInt32();
+						ret_chunk = new Chunk_indx(m_Offset, ckid_indx, size, ChunkId);
 						size = BaseChunk.Round2(size);
 						reader.BaseStream.Seek(m_Offset + 8 + size, SeekOrigin.Begin);
 						m_Offset += 8 + size;
