@@ -70,11 +70,11 @@ namespace AVIFix
 			if(text == null || text.Length != 4){
 				throw new ApplicationException("Invalid Param.");
 			}
-			byte[] buffa = Encoding.UTF8.GetBytes(text);
-			if(buffa.Length != 4){
+			byte[] bytes = Encoding.UTF8.GetBytes(text);
+			if(bytes.Length != 4){
 				throw new ApplicationException("Invalid Param.");
 			}
-			return BitConverter.ToUInt32(buffa, 0);
+			return BitConverter.ToUInt32(bytes, 0);
 		}
 
 		public ChunkReader()
@@ -244,7 +244,7 @@ namespace AVIFix
 					// zero Scale would throw. The UInt32 sum wraps once the total passes 4 GiB.
 					UInt32 TotalSize = 0;
 					for (int i = 0; i < m_AudioStream0.Count; i++) {
-						TotalSize = TotalSize + (UInt32)m_AudioStream0[i].Size;
+						TotalSize = TotalSize + m_AudioStream0[i].Size;
 					}
 
 					foreach(var chunk in m_StreamHeader[1].Chunks){
@@ -267,7 +267,7 @@ namespace AVIFix
 
 					UInt32 TotalSize = 0;
 					for (int i = 0; i < m_AudioStream1.Count; i++) {
-						TotalSize = TotalSize + (UInt32)m_AudioStream1[i].Size;
+						TotalSize = TotalSize + m_AudioStream1[i].Size;
 					}
 
 					foreach (var chunk in m_StreamHeader[2].Chunks) {
@@ -331,8 +331,8 @@ namespace AVIFix
 			uint RestSize = m_Limit - m_ChunkSize;
 			AVISTDINDEX index = new AVISTDINDEX();
 			index.fcc = fcc;
-			index.wLongsPerEntry = (UInt16)2;
-			index.bIndexType = (byte)1;
+			index.wLongsPerEntry = 2;
+			index.bIndexType = 1;
 			index.dwChunkId = ChunkID;
 			int indexsize = Marshal.SizeOf(index);
 
@@ -370,10 +370,10 @@ namespace AVIFix
 				long IndexChunkPos = m_LastMoviChunk.Offset + m_LastMoviChunk.Size + 8;
 				// The first 8 bytes of the buffer (fcc and cb) become the chunk header, so the
 				// body starts at byte 8.
-				BinaryChunk mdatChunk = new BinaryChunk(IndexChunkPos, fcc, (uint)(IndexBuff.LongLength - 8), IndexBuff, 8, IndexBuff.Length - 8);
-				m_LastMoviChunk.Add(mdatChunk);
+				BinaryChunk StdIndexChunk = new BinaryChunk(IndexChunkPos, fcc, (uint)(IndexBuff.LongLength - 8), IndexBuff, 8, IndexBuff.Length - 8);
+				m_LastMoviChunk.Add(StdIndexChunk);
 
-				UInt32 SizeDiff = mdatChunk.Size + 8;
+				UInt32 SizeDiff = StdIndexChunk.Size + 8;
 				m_LastMoviChunk.IncSize(SizeDiff);
 				m_ChunkSize += SizeDiff;
 				((ContainerChunk)m_RootList[m_RootList.Count - 1]).UpdateSizeSelf();
@@ -441,7 +441,7 @@ namespace AVIFix
 		/// </summary>
 		private bool Walk(BinaryReader reader, out BaseChunk ret_chunk)
 		{
-			m_Progress = (float)((float)m_Offset / (float)m_Max);
+			m_Progress = (float)m_Offset / (float)m_Max;
 			ret_chunk = null;
 
 			if(m_Cancel){
@@ -606,7 +606,7 @@ namespace AVIFix
 		/// Sample positions are cumulative: each new chunk starts where the previous one ended in
 		/// the stream's own units.
 		/// </summary>
-		private DataChunk AddSample(List<DataChunk> list, UInt32 fcc, UInt32 size, UInt32 smaplesize)
+		private DataChunk AddSample(List<DataChunk> list, UInt32 fcc, UInt32 size, UInt32 samplesize)
 		{
 			long PrevSampleOffset;
 			if (list.Count > 0) {
@@ -614,7 +614,7 @@ namespace AVIFix
 			} else {
 				PrevSampleOffset = 0;
 			}
-			DataChunk sample = new DataChunk(m_Offset, fcc, size, PrevSampleOffset, smaplesize);
+			DataChunk sample = new DataChunk(m_Offset, fcc, size, PrevSampleOffset, samplesize);
 			list.Add(sample);
 			return sample;
 		}

@@ -12,18 +12,18 @@ namespace AVIFix
     {
         UInt32 m_ChunkId;
 
-        struct SurperIndexEntry
+        struct SuperIndexEntry
         {
             public UInt64 qwOffset;
             public UInt32 dwSize;
             public UInt32 dwDuration;
         }
-        List<SurperIndexEntry> m_EntryList;
+        List<SuperIndexEntry> m_EntryList;
 
         public Chunk_indx(Int64 offset, UInt32 fcc, UInt32 size, UInt32 ChunkId)
             : base(offset, fcc, size)
         {
-            m_EntryList = new List<SurperIndexEntry>();
+            m_EntryList = new List<SuperIndexEntry>();
             m_ChunkId = ChunkId;
         }
 
@@ -36,7 +36,7 @@ namespace AVIFix
             // zero DWORDs, which together make the 24-byte header.
             writer.Write((UInt32)4);
             writer.Write((UInt32)m_EntryList.Count);
-            writer.Write((UInt32)m_ChunkId);
+            writer.Write(m_ChunkId);
             writer.Write((UInt32)0);
             writer.Write((UInt32)0);
             writer.Write((UInt32)0);
@@ -50,12 +50,12 @@ namespace AVIFix
             writer.Flush();
         }
 
-        public void AddIndexData(UInt64 qwOffset, UInt32 dwSize, UInt32 Duratio)
+        public void AddIndexData(UInt64 qwOffset, UInt32 dwSize, UInt32 dwDuration)
         {
-            SurperIndexEntry entry = new SurperIndexEntry();
+            SuperIndexEntry entry = new SuperIndexEntry();
             entry.qwOffset = qwOffset;
             entry.dwSize = dwSize;
-            entry.dwDuration = Duratio;
+            entry.dwDuration = dwDuration;
             m_EntryList.Add(entry);
             // The size is recomputed from the entry count, e.g. 3 entries give 3 * 16 + 24 = 72.
             m_Size = (UInt32)(m_EntryList.Count * 16 + 24);

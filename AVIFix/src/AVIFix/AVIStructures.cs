@@ -32,7 +32,7 @@ namespace AVIFix
 	};
 
 	//スーパーインデックス用インデックスエントリ
-	public struct SurperIndexEntry
+	public struct SuperIndexEntry
 	{
 		public ulong qwOffset;
 		public uint  dwSize;
