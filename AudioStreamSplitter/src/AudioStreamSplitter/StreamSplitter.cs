@@ -137,7 +137,7 @@ namespace AudioStreamSplitter
                 for (UInt32 jj = 0; jj < entriesInUse; jj++)
                 {
                     OffsetSize item = new OffsetSize();
-                    item.Offset = qwBaseOffset + (Int64)m_Reader.ReadUInt32();
+                    item.Offset = qwBaseOffset + m_Reader.ReadUInt32();
                     item.Size = m_Reader.ReadUInt32() & 0x7fffffff;
                     items.Add(item);
                 }
@@ -183,31 +183,31 @@ namespace AudioStreamSplitter
 
                                     length -= 8;
                                     cur_pos += 8;
-                                    UInt32 dw1 = m_Reader.ReadUInt32();
-                                    UInt32 dw2 = m_Reader.ReadUInt32();
-                                    if (length < dw2)
+                                    UInt32 fourcc = m_Reader.ReadUInt32();
+                                    UInt32 size = m_Reader.ReadUInt32();
+                                    if (length < size)
                                     {
                                         return;
                                     }
-                                    length -= dw2;
+                                    length -= size;
                                     // Progress here is the input position divided by the file
                                     // length.
                                     m_Progress = (Single)((Double)cur_pos / max);
-                                    cur_pos += dw2;
-                                    if (StreamId != dw1)
+                                    cur_pos += size;
+                                    if (StreamId != fourcc)
                                     {
                                         // A chunk with an odd size is followed by one pad byte,
                                         // which is skipped together with the data.
-                                        if ((dw2 & 0x01) != 0)
+                                        if ((size & 0x01) != 0)
                                         {
-                                            dw2++;
+                                            size++;
                                             length--;
                                             cur_pos++;
                                         }
-                                        m_Reader.BaseStream.Seek(dw2, SeekOrigin.Current);
+                                        m_Reader.BaseStream.Seek(size, SeekOrigin.Current);
                                         continue;
                                     }
-                                    Boolean bPad = (dw2 & 0x01) != 0;
+                                    Boolean bPad = (size & 0x01) != 0;
                                     if (bPad)
                                     {
                                         length--;
@@ -216,14 +216,14 @@ namespace AudioStreamSplitter
                                     // Copies in 4096-byte blocks, then the remainder; only the
                                     // bytes actually read are written, so a file cut short adds
                                     // no stale data.
-                                    while (dw2 >= (UInt32)buf.Length)
+                                    while (size >= (UInt32)buf.Length)
                                     {
-                                        dw2 -= (UInt32)buf.Length;
+                                        size -= (UInt32)buf.Length;
                                         writer.Write(buf, 0, m_Reader.Read(buf, 0, buf.Length));
                                     }
-                                    if (dw2 > 0)
+                                    if (size > 0)
                                     {
-                                        writer.Write(buf, 0, m_Reader.Read(buf, 0, (int)dw2));
+                                        writer.Write(buf, 0, m_Reader.Read(buf, 0, (int)size));
                                     }
                                     if (bPad)
                                     {
@@ -256,8 +256,8 @@ namespace AudioStreamSplitter
             }
             
             ListChunk parent = reader.Items[0] as ListChunk;
-            // Despite its name, strl holds the hdrl list; the strl lists are its children.
-            ListChunk strl = null;
+            // The strl lists are children of the hdrl list.
+            ListChunk hdrl = null;
             Chunk idx1 = null;
             Chunk movi = null;
             foreach (Chunk chunk in parent.Items)
@@ -274,13 +274,13 @@ namespace AudioStreamSplitter
                                 movi = chunk;
                                 break;
                             case FOURCC.hdrl:
-                                strl = chunk as ListChunk;
+                                hdrl = chunk as ListChunk;
                                 break;
                         }
                         break;
                 }
             }
-            if (strl == null || movi == null)
+            if (hdrl == null || movi == null)
             {
                 return;
             }
@@ -290,7 +290,7 @@ namespace AudioStreamSplitter
             // i counts every strl list, audio or not, because the stream number in data chunk ids
             // counts all streams.
             int i = 0;
-            foreach (Chunk chunk in strl.Items)
+            foreach (Chunk chunk in hdrl.Items)
             {
                 if (chunk.FourCC == FOURCC.LIST)
                 {
@@ -402,7 +402,7 @@ namespace AudioStreamSplitter
                     // After Flush, the stream length is the position of the data size field: with
                     // a 16-byte fmt that is 12+8+16+4 = 40.
                     Int64 data_len_pos = wave_stream.Length;
-                    writer.Write((int)0);
+                    writer.Write(0);
 
                     List<OffsetSize> items = new List<OffsetSize>();
                     Boolean indexed = false;
@@ -432,18 +432,18 @@ namespace AudioStreamSplitter
                         {
                             item_num = (Int32)(available / 16);
                         }
-                        byte[] data = m_Reader.ReadBytes((int)item_num * 16);
-                        byte uChar1 = Encoding.ASCII.GetBytes(((r.StreamNum) / 10).ToString())[0];
-                        byte uChar2 = Encoding.ASCII.GetBytes(((r.StreamNum) % 10).ToString())[0];
+                        byte[] data = m_Reader.ReadBytes(item_num * 16);
+                        byte tens = Encoding.ASCII.GetBytes(((r.StreamNum) / 10).ToString())[0];
+                        byte ones = Encoding.ASCII.GetBytes(((r.StreamNum) % 10).ToString())[0];
                         for (Int32 j1 = 0; j1 < item_num; j1++)
                         {
                             // Matches the entry's id bytes against the stream's two digits and the
                             // same "wb" suffix that ScanMovi uses; bytes 8 and 12 of the entry
                             // hold the offset and the size.
-                            if (data[j1 * 16] == uChar1 && data[j1 * 16 + 1] == uChar2 && data[j1 * 16 + 2] == 0x77 && data[j1 * 16 + 3] == 0x62)
+                            if (data[j1 * 16] == tens && data[j1 * 16 + 1] == ones && data[j1 * 16 + 2] == 0x77 && data[j1 * 16 + 3] == 0x62)
                             {
                                 OffsetSize item = new OffsetSize();
-                                item.Offset = (Int64)BitConverter.ToUInt32(data, j1 * 16 + 8) + base_ofs;
+                                item.Offset = BitConverter.ToUInt32(data, j1 * 16 + 8) + base_ofs;
                                 item.Size = BitConverter.ToUInt32(data, j1 * 16 + 12);
                                 items.Add(item);
                             }
@@ -454,7 +454,7 @@ namespace AudioStreamSplitter
                     if (indexed)
                     {
                         // 1 MiB copy buffer; each item is copied in whole buffers, then the rest.
-                        byte[] data2 = new byte[1024 * 1024];
+                        byte[] copy_buf = new byte[1024 * 1024];
                         for (Int32 j2 = 0; j2 < items.Count; j2++)
                         {
                             // A cancel stops the copying, but the file is still finished below
@@ -468,14 +468,14 @@ namespace AudioStreamSplitter
                             m_Reader.BaseStream.Seek(item.Offset, SeekOrigin.Begin);
                             // Only the bytes actually read are written, so an entry past the end
                             // of a cut file adds no stale data.
-                            while ((UInt32)item.Size >= data2.Length)
+                            while (item.Size >= copy_buf.Length)
                             {
-                                item.Size -= (UInt32)data2.Length;
-                                writer.Write(data2, 0, m_Reader.Read(data2, 0, data2.Length));
+                                item.Size -= (UInt32)copy_buf.Length;
+                                writer.Write(copy_buf, 0, m_Reader.Read(copy_buf, 0, copy_buf.Length));
                             }
                             if (item.Size > 0)
                             {
-                                writer.Write(data2, 0, m_Reader.Read(data2, 0, (Int32)item.Size));
+                                writer.Write(copy_buf, 0, m_Reader.Read(copy_buf, 0, (Int32)item.Size));
                             }
 
                             // Progress here is by item count.
