@@ -29,7 +29,7 @@ namespace LicReg
         private string m_Filter;
         private string m_FilePath;
         private List<string> m_IgnoreList = new List<string>();
-        private List<string[]> m_SuccsessCmdList = new List<string[]>();
+        private List<string[]> m_SuccessCmdList = new List<string[]>();
 
         public string FilePath
         {
@@ -136,7 +136,7 @@ namespace LicReg
                                 var cmd = value.Split(' ');
                                 if (cmd.Length > 0)
                                     cmd[0] = dir + cmd[0];
-                                m_SuccsessCmdList.Add(cmd);
+                                m_SuccessCmdList.Add(cmd);
                             }
                             break;
                     }
@@ -248,7 +248,7 @@ namespace LicReg
                         case STORETYPE_REGISTRY:
                         default:
                             MessageBox.Show(this, Reg.Str("Msg_SuccessRegister"), Reg.Str("String_LicenseRegister"), MessageBoxButton.OK, MessageBoxImage.Information);
-                            foreach (var cmd in m_SuccsessCmdList)
+                            foreach (var cmd in m_SuccessCmdList)
                             {
                                 try
                                 {
