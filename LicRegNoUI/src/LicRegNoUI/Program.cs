@@ -35,7 +35,7 @@ namespace LicRegNoUI
 
 
 		List<string> m_IgnoreList = new List<string>();
-		List<string[]> m_SuccsessCmdList = new List<string[]>();
+		List<string[]> m_SuccessCmdList = new List<string[]>();
 
 		Program(string[] args)
 		{
@@ -56,7 +56,7 @@ namespace LicRegNoUI
 		bool LoadSetting()
 		{
 			var asm = Assembly.GetEntryAssembly();
-			var roop = Path.GetDirectoryName(asm.Location) + @"\";
+			var dir = Path.GetDirectoryName(asm.Location) + @"\";
 			Stream m;
 
 			using (Stream stream = new FileStream(Path.GetDirectoryName(asm.Location) + DatFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
@@ -109,9 +109,9 @@ namespace LicRegNoUI
 									var arr = val.Split(' ');
 									if (arr.Length != 0)
 									{
-										arr[0] = roop + arr[0];
+										arr[0] = dir + arr[0];
 									}
-									m_SuccsessCmdList.Add(arr);
+									m_SuccessCmdList.Add(arr);
 									break;
 							}
 						}
