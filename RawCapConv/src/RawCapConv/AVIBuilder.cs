@@ -17,7 +17,7 @@ namespace RawCapConv
         private VAFListItem[] m_List;
         private string m_OutDir;
         private Thread m_Thread;
-        private Thread m_Thread2;
+        private Thread m_ProgressThread;
         private volatile IRCConverter m_Converter;
         private ManualResetEvent m_CancelEvent;
         private List<VAFListItem> m_CompletedList = new List<VAFListItem>();
@@ -85,9 +85,9 @@ namespace RawCapConv
             m_Thread = new Thread(Process);
             m_Thread.Name = "AVIBuilder.m_Thread";
             m_Thread.Start();
-            m_Thread2 = new Thread(UpadteProcess);
-            m_Thread2.Name = "AVIBuilder.m_Thread2";
-            m_Thread2.Start();
+            m_ProgressThread = new Thread(UpdateProgress);
+            m_ProgressThread.Name = "AVIBuilder.m_ProgressThread";
+            m_ProgressThread.Start();
         }
 
         /// <summary>
@@ -111,9 +111,9 @@ namespace RawCapConv
                 // The progress thread is stopped only after the converter thread has ended, so it
                 // never polls a released converter.
                 m_Running = false;
-                if (m_Thread2 != null)
+                if (m_ProgressThread != null)
                 {
-                    while (m_Thread2.Join(1) == false)
+                    while (m_ProgressThread.Join(1) == false)
                     {
                         Common.Windows.MessagePump.Process();
                     }
@@ -126,9 +126,9 @@ namespace RawCapConv
                     m_Thread.Join();
                 }
                 m_Running = false;
-                if (m_Thread2 != null)
+                if (m_ProgressThread != null)
                 {
-                    m_Thread2.Join();
+                    m_ProgressThread.Join();
                 }
             }
         }
@@ -220,7 +220,7 @@ namespace RawCapConv
             }
         }
 
-        private void UpadteProcess()
+        private void UpdateProgress()
         {
             while (m_Running)
             {
@@ -228,12 +228,12 @@ namespace RawCapConv
                 {
                     if (m_Converter != null)
                     {
-                        long t;
-                        long p;
-                        m_Converter.GetProcessState(out t, out p);
+                        long current;
+                        long max;
+                        m_Converter.GetProcessState(out current, out max);
                         // Progress is the ratio of the two converter counters, e.g. 250 of 1000
                         // gives 0.25.
-                        m_Progress = (double)t / p;
+                        m_Progress = (double)current / max;
                     }
                     else
                     {

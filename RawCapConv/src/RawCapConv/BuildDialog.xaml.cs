@@ -144,7 +144,7 @@ namespace RawCapConv {
 			get {
 				// Reads the rendered height, so it stays true while the hide animation is still
 				// running.
-				return (this.Image_OutterArea.ActualHeight > 0);
+				return (this.Image_OuterArea.ActualHeight > 0);
 			}
 			set {
 				if (value) {
@@ -152,11 +152,11 @@ namespace RawCapConv {
 					// toggles the state.
 					this.ShowHideStoryboard.Storyboard = this.Resources["HideStory"] as Storyboard;
 					this.Button_Preview.Content = Common.Utility.Res.Str("String_HidePreview");
-					this.Image_OutterArea.Height = this.Image_Area.Height;
+					this.Image_OuterArea.Height = this.Image_Area.Height;
 				} else {
 					this.ShowHideStoryboard.Storyboard = this.Resources["ShowStory"] as Storyboard;
 					this.Button_Preview.Content = Common.Utility.Res.Str("String_ShowPreview");
-					this.Image_OutterArea.Height = 0;
+					this.Image_OuterArea.Height = 0;
 				}
 			}
 		}
@@ -258,12 +258,12 @@ namespace RawCapConv {
 				this.m_Builder.Dispose();
 			}
 		}
-		private void Image_OutterArea_SizeChanged(object sender, SizeChangedEventArgs e) {
+		private void Image_OuterArea_SizeChanged(object sender, SizeChangedEventArgs e) {
 			// Runs at the end of each animation and keeps the button label and storyboard in step
 			// with the height.
-			if (this.Image_OutterArea.Height == 0) {
+			if (this.Image_OuterArea.Height == 0) {
 				this.ShowPreview = false;
-			} else if (this.Image_OutterArea.Height == this.Image_Area.Height) {
+			} else if (this.Image_OuterArea.Height == this.Image_Area.Height) {
 				this.ShowPreview = true;
 			}
 		}

@@ -178,12 +178,12 @@ namespace RawCapConv {
 			if ( m_ThumbnailSize.Width >= 6 ) {
 				// Number of thumbnails per row. For example, a container 800 wide with 128 wide
 				// thumbnails gives 800 / 130 = 6.
-				int widthx = (int)( container.ActualWidth / ( m_ThumbnailSize.Width + 2 ) );		//2はItemMargin
+				int columns = (int)( container.ActualWidth / ( m_ThumbnailSize.Width + 2 ) );		//2はItemMargin
 				// A container narrower than one thumbnail still gets one column, so the column
 				// count never reaches zero.
-				if ( widthx <= 0 ) { widthx = 1; }
+				if ( columns <= 0 ) { columns = 1; }
 
-				item.SetThumbnailParam( widthx, (int)m_ThumbnailSize.Width, (int)m_ThumbnailSize.Height );
+				item.SetThumbnailParam( columns, (int)m_ThumbnailSize.Width, (int)m_ThumbnailSize.Height );
 			}
 		}
 		private void InitThumbnail() {
@@ -430,7 +430,7 @@ namespace RawCapConv {
 			if ( list.Count == 0 ) { return; }
 
 			//変換ダイアログ
-			var BuildD = new BuildDialog();
+			var dialog = new BuildDialog();
 
 			if ( !m_NoPreview ) {
 				// Thumbnail rendering is paused while the build dialog runs, and the finally block
@@ -438,12 +438,12 @@ namespace RawCapConv {
 				m_List.EnableRender = false;
 			}
 			try {
-				BuildD.Owner = this;
-				BuildD.Init( list.ToArray(), m_NoPreview );
+				dialog.Owner = this;
+				dialog.Init( list.ToArray(), m_NoPreview );
 				// Result is true only when the dialog reports completion; deletion depends on
 				// CompletedList, not on Result.
-				bool Result = BuildD.ShowDialog().Value;
-				VAFListItem[] CompletedList = BuildD.CompletedList;
+				bool Result = dialog.ShowDialog().Value;
+				VAFListItem[] CompletedList = dialog.CompletedList;
 
 				//Capture ファイルを削除する
 				if ( Properties.Settings.Default.DeleteSrc && CompletedList.Length > 0 ) {
@@ -472,17 +472,17 @@ namespace RawCapConv {
 			if ( list.Count == 0 ) { return; }
 
 			//変換ダイアログ
-			var BuildD = new BuildDialog();
+			var dialog = new BuildDialog();
 
 			// Same sequence as Button_Build_Click, but applied to every listed item.
 			if ( !m_NoPreview ) {
 				m_List.EnableRender = false;
 			}
 			try {
-				BuildD.Owner = this;
-				BuildD.Init( list.ToArray(), m_NoPreview );
-				bool Result = BuildD.ShowDialog().Value;
-				VAFListItem[] CompletedList = BuildD.CompletedList;
+				dialog.Owner = this;
+				dialog.Init( list.ToArray(), m_NoPreview );
+				bool Result = dialog.ShowDialog().Value;
+				VAFListItem[] CompletedList = dialog.CompletedList;
 
 				//Capture ファイルを削除する
 				if ( Properties.Settings.Default.DeleteSrc && CompletedList.Length > 0 ) {

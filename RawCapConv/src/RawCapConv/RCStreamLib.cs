@@ -13,11 +13,11 @@ namespace RawCapConv
         private const string DllName = "RCStreamLib.dll";
 
         /// <summary>
-        /// Recognises one file of a recording: id is the recording's, t the file's part number and
-        /// st the recording's number of parts.
+        /// Recognises one file of a recording: id is the recording's, part the file's part number
+        /// and parts the recording's number of parts.
         /// </summary>
         [DllImport(DllName, CharSet = CharSet.Unicode)]
-        public static extern bool RawCap_CheckStream(string path, out Guid id, out uint t, out uint st, out uint l, out uint w);
+        public static extern bool RawCap_CheckStream(string path, out Guid id, out uint part, out uint parts, out uint l, out uint w);
 
         /// <summary>Reads the files of a recording, in part order, as one stream.</summary>
         [DllImport(DllName, CharSet = CharSet.Unicode)]

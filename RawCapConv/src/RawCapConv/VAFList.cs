@@ -104,19 +104,19 @@ namespace RawCapConv
         {
             List<string> lst = new List<string>();
             Guid id;
-            uint t, st, l;
+            uint part, parts, l;
             uint w;
             foreach (var path in files)
             {
-                if (RCStreamLib.RawCap_CheckStream(path, out id, out t, out st, out l, out w))
+                if (RCStreamLib.RawCap_CheckStream(path, out id, out part, out parts, out l, out w))
                 {
                     // Segments sharing a stream ID are merged into one item, so later files join
                     // the earlier recording.
                     var i = Query(id);
                     if (i == null)
                     {
-                        i = new VAFListItem(this, id, st);
-                        if (i.Add(path, t))
+                        i = new VAFListItem(this, id, parts);
+                        if (i.Add(path, part))
                         {
                             m_List.Add(i);
                             if (i.CanBuild)
@@ -127,7 +127,7 @@ namespace RawCapConv
                     }
                     else
                     {
-                        if (i.Add(path, t))
+                        if (i.Add(path, part))
                         {
                             if (i.CanBuild)
                             {
@@ -174,8 +174,8 @@ namespace RawCapConv
 
         public static BitmapSource GetThumbnail(IRCSampleGrabber Grabber, long time, ThumbnailWorkBuffer WorkBuffer, int tWidth, int tHeight, Dispatcher dispatcher)
         {
-            var result1 = GetThumbnail(Grabber, time, WorkBuffer, Dispatcher.CurrentDispatcher);
-            if (result1 != null)
+            var thumbnail = GetThumbnail(Grabber, time, WorkBuffer, Dispatcher.CurrentDispatcher);
+            if (thumbnail != null)
             {
                 int w, h;
                 // Fits the frame inside tWidth by tHeight keeping its aspect ratio: a 640x480
@@ -190,31 +190,31 @@ namespace RawCapConv
                     h = tHeight;
                     w = (tHeight * WorkBuffer.Width) / WorkBuffer.Height;
                 }
-                if (result1.Width != w || result1.Height != h)
+                if (thumbnail.Width != w || thumbnail.Height != h)
                 {
                     // The scaled bitmap is copied into a WriteableBitmap so the result no longer
                     // depends on the transform chain.
-                    result1 = new TransformedBitmap(result1, new ScaleTransform(w / result1.Width, h / result1.Height));
-                    WriteableBitmap result2 = new WriteableBitmap(w, h, 96, 96, result1.Format, null);
-                    result2.Lock();
+                    thumbnail = new TransformedBitmap(thumbnail, new ScaleTransform(w / thumbnail.Width, h / thumbnail.Height));
+                    WriteableBitmap copy = new WriteableBitmap(w, h, 96, 96, thumbnail.Format, null);
+                    copy.Lock();
                     try
                     {
-                        result1.CopyPixels(new System.Windows.Int32Rect(0, 0, (int)result2.Width, (int)result2.Height), result2.BackBuffer, result2.BackBufferStride * (int)result2.Height, result2.BackBufferStride);
+                        thumbnail.CopyPixels(new System.Windows.Int32Rect(0, 0, (int)copy.Width, (int)copy.Height), copy.BackBuffer, copy.BackBufferStride * (int)copy.Height, copy.BackBufferStride);
                     }
                     finally
                     {
-                        result2.Unlock();
+                        copy.Unlock();
                     }
-                    result1 = result2;
+                    thumbnail = copy;
                 }
                 // Bitmaps handed to a different dispatcher must be frozen to be usable across
                 // threads.
                 if (dispatcher != Dispatcher.CurrentDispatcher)
                 {
-                    result1.Freeze();
-                    return result1.GetAsFrozen() as BitmapSource;
+                    thumbnail.Freeze();
+                    return thumbnail.GetAsFrozen() as BitmapSource;
                 }
-                return result1;
+                return thumbnail;
             }
             return null;
         }

@@ -93,10 +93,10 @@ namespace Common.Windows
         /// </summary>
         public static bool IsCompositionEnabled()
         {
-            bool flag;
-            if(DwmIsCompositionEnabled(out flag) == 0)
+            bool enabled;
+            if(DwmIsCompositionEnabled(out enabled) == 0)
             {
-                return flag;
+                return enabled;
             }
             return false;
         }
