@@ -54,18 +54,18 @@ namespace UpdateChecker
                 {
                     return;
                 }
-                IntPtr ap = CreateMutex(IntPtr.Zero, false, "DupCheck_" + core.UpdaterName);
-                if (ap == IntPtr.Zero)
+                IntPtr mutex = CreateMutex(IntPtr.Zero, false, "DupCheck_" + core.UpdaterName);
+                if (mutex == IntPtr.Zero)
                 {
                     return;
                 }
 
                 this.Resources["String_Title"] = core.Title;
                 // CreateMutex's own last error, saved by the marshaler right after the call.
-                UInt32 hr = (UInt32)Marshal.GetLastWin32Error();
+                UInt32 err = (UInt32)Marshal.GetLastWin32Error();
                 try
                 {
-                    if (hr == ERROR_ALREADY_EXISTS)
+                    if (err == ERROR_ALREADY_EXISTS)
                     {
                         return;
                     }
@@ -104,7 +104,7 @@ namespace UpdateChecker
                     // this one; the system closes it when the process ends.
                     if (doShutdown)
                     {
-                        CloseHandle(ap);
+                        CloseHandle(mutex);
                     }
                 }
             }
