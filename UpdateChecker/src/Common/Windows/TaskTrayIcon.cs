@@ -94,7 +94,7 @@ namespace Common.Windows
         private const uint NIF_GUID = 0x00000020;
         private const uint NIF_REALTIME = 0x00000040;
         private const uint NIF_SHOWTIP = 0x00000080;
-        private const uint NIS_HIDDEN = unchecked((uint)0x00000001);
+        private const uint NIS_HIDDEN = 0x00000001;
         private const uint NIS_SHAREDICON = 0x00000002;
         private const uint NOTIFYICON_VERSION = 3;
         private const uint NOTIFYICON_VERSION_4 = 4;
