@@ -168,21 +168,21 @@ namespace Common.Localize
       {
          StreamReader reader = new StreamReader(stream, Encoding.UTF8);
          string str;
-         char[] kuhaku = new char[] { ' ', '\t' };
+         char[] spaces = new char[] { ' ', '\t' };
          int order = 0;
 
          //テキストとして読み込む
          while (null != (str = reader.ReadLine()))
          {
             //行頭のスペースとタブを削除
-            str = str.TrimStart(kuhaku);
+            str = str.TrimStart(spaces);
 
             //長さ１以上かつ行頭がコメント以外のものを改行以前を設定行とみなす
             if ((0 < str.Length) && (';' != str[0]))
             {
                // The key ends at the first space or tab. A line with no whitespace after the key
                // is skipped.
-               int index = str.IndexOfAny(kuhaku);
+               int index = str.IndexOfAny(spaces);
 
                //空白が存在していて、かつ空白以前にキーに利用できない文字が含まれていない
                if (0 < index)
