@@ -69,7 +69,7 @@ namespace Common.Windows
         /// Kept in a static field so the garbage collector never frees a delegate whose pointer
         /// Windows still holds.
         /// </summary>
-        private static WNDPROC g_InitWndoProc = new WNDPROC(InitWndProc);
+        private static WNDPROC g_InitWndProc = new WNDPROC(InitWndProc);
 
         private static IntPtr g_ClassAtom = IntPtr.Zero;
 
@@ -109,7 +109,7 @@ namespace Common.Windows
             }
             WNDCLASSEX wc = new WNDCLASSEX();
             wc.cbSize = (uint)Marshal.SizeOf(wc);
-            wc.lpfnWndProc = Marshal.GetFunctionPointerForDelegate(g_InitWndoProc);
+            wc.lpfnWndProc = Marshal.GetFunctionPointerForDelegate(g_InitWndProc);
             wc.hInstance = Marshal.GetHINSTANCE(Assembly.GetEntryAssembly().GetModules()[0]);
             wc.lpszClassName = WindowClassName;
             g_ClassAtom = RegisterClassEx(ref wc);
