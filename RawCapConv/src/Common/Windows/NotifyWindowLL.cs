@@ -58,7 +58,7 @@ namespace Common.Windows
         /// Kept in a static field so the delegate is not collected while the class is registered
         /// with its pointer.
         /// </summary>
-        static WNDPROC g_InitWndoProc = InitWndProc;
+        static WNDPROC g_InitWndProc = InitWndProc;
 
         /// <summary>
         /// First procedure of every window of this class; it swaps in the instance procedure of the
@@ -90,7 +90,7 @@ namespace Common.Windows
             }
             WNDCLASSEX wndcls = new WNDCLASSEX();
             wndcls.cbSize = (uint)Marshal.SizeOf(wndcls);
-            wndcls.lpfnWndProc = Marshal.GetFunctionPointerForDelegate(g_InitWndoProc);
+            wndcls.lpfnWndProc = Marshal.GetFunctionPointerForDelegate(g_InitWndProc);
             // Registers the class against the entry module; an entry assembly is required, which
             // unmanaged hosts may not provide.
             wndcls.hInstance = Marshal.GetHINSTANCE(System.Reflection.Assembly.GetEntryAssembly().GetModules()[0]);
