@@ -389,11 +389,11 @@ namespace AVIFix
 		/// Returns true when a new AVIX RIFF with an empty movi list was appended; a fresh segment
 		/// counts 12 bytes for its RIFF header and type.
 		/// </summary>
-		private bool QueryFreeSpace(UInt32 trycount)
+		private bool QueryFreeSpace(UInt32 needed)
 		{
 			BaseChunk LastChunk = m_RootList[m_RootList.Count - 1];
 
-			if ((m_ChunkSize + trycount) > m_Limit) {
+			if ((m_ChunkSize + needed) > m_Limit) {
 				long NewFilePos = LastChunk.Offset + LastChunk.Size + 8;
 				ContainerChunk NewAVIXChunk = new ContainerChunk(NewFilePos, ckid_RIFF, 0, ckid_AVIX);
 				m_RootList.Add(NewAVIXChunk);
