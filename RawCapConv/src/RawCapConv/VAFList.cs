@@ -300,8 +300,8 @@ namespace RawCapConv
             bool b;
             using (ThumbnailWorkBuffer WorkBuffer = new ThumbnailWorkBuffer())
             {
-                long t;
-                Grabber.GetStopPosition(out t, out b);
+                long stop;
+                Grabber.GetStopPosition(out stop, out b);
                 if (!b) return;
                 for (int i = 0; i < cnt; i++)
                 {
@@ -312,8 +312,8 @@ namespace RawCapConv
                     }
                     // Spreads thumbnails evenly from the start: with a stop position of 1000 and 4
                     // thumbnails, positions are 0, 250, 500, 750.
-                    long st = (t * i) / cnt;
-                    var dest = GetThumbnail(Grabber, st, WorkBuffer, tWidth, tHeight, System.Windows.Application.Current.Dispatcher);
+                    long time = (stop * i) / cnt;
+                    var dest = GetThumbnail(Grabber, time, WorkBuffer, tWidth, tHeight, System.Windows.Application.Current.Dispatcher);
                     if (dest != null)
                     {
                         System.Windows.Application.Current.Dispatcher.Invoke(new ThreadStart(() =>
